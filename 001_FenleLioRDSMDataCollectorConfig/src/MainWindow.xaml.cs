@@ -24,6 +24,7 @@ public partial class MainWindow : Window
     private readonly HttpClient _http = new(new HttpClientHandler { UseDefaultCredentials = true })
         { Timeout = TimeSpan.FromSeconds(5) };
     private UpdateCheckService.ManifestInfo? _pendingUpdate;
+    private readonly System.Windows.Threading.DispatcherTimer _statusTimer;
 
     public MainWindow(DatabaseService db, AppSettings settings)
     {
