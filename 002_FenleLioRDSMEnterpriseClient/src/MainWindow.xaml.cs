@@ -7,6 +7,7 @@ using System.Windows;
 using FenleLio.RDSM.EnterpriseClient.ViewModels;
 using FenleLio.RDSM.EnterpriseClient.Services;
 using FenleLio.RDSM.EnterpriseClient.Views;
+using FenleLio.RDSM.Shared.Services;
 
 namespace FenleLio.RDSM.EnterpriseClient;
 
@@ -55,7 +56,7 @@ public partial class MainWindow : Window
         {
             // There is no ConfigureAwait here, so the banner is set on the UI thread. Null means
             // there is nothing to show.
-            var info = await UpdateCheckService.CheckForUpdateAsync(App.Version);
+            var info = await UpdateCheckService.CheckForUpdateAsync(App.Version, App.Settings.UpdateDismissedVersion);
             if (info == null) return;
             _pendingUpdate = info;
             TxtUpdateMessage.Text = $"A newer Special Edition build is available: {info.Version}. Download it to stay current.";

@@ -109,7 +109,7 @@ public partial class AuditLogPage : UserControl
         if (dlg.ShowDialog() != true) return;
         try
         {
-            var items = (Grid.ItemsSource as IEnumerable<AuditEntry>)?.ToList() ?? new List<AuditEntry>();
+            var items = Grid.Items.Cast<AuditEntry>().ToList();
             var doc  = new PdfSharp.Pdf.PdfDocument();
             doc.Info.Title = "FenleLio RDS Manager Enterprise (Special Edition) — Audit Log";
             var page = doc.AddPage(); page.Orientation = PdfSharp.PageOrientation.Landscape;

@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace FenleLio.RDSM.EnterpriseClient.Views;
+
+public partial class AboutDialog : Window
+{
+    public AboutDialog()
+    {
+        InitializeComponent();
+        TxtAboutVersion.Text = $"Version {App.Version}";
+    }
+}

@@ -1,0 +1,80 @@
+using Microsoft.Data.Sqlite;
+using FenleLio.RDSM.EnterpriseClient.Models;
+using FenleLio.RDSM.EnterpriseClient.Services;
+using FenleLio.RDSM.Shared.Contracts;
+
+namespace FenleLio.RDSM.Tests;
+
+public class ClientAuditServiceTests
+{
+    private static long PendingRows(string target)
+    {
+        using var conn = new SqliteConnection($"Data Source={Path.Combine(ClientDataDirectory.AppFolder, "client-audit.db")}");
+        conn.Open();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM PendingAudit WHERE Target = $t AND Action = 'RestartComputer'";
+        cmd.Parameters.AddWithValue("$t", target);
+        return (long)cmd.ExecuteScalar()!;
+    }
+
+    [Fact]
+    public async Task EntryRecordedWithoutACollectorStaysQueuedThroughAFailedSync()
+    {
+        var audit = new ClientAuditService(new DataCollectorClient());
+
+        audit.Record(AuditAction.RestartComputer, "RDS-QUEUE-01", "", false, "access denied");
+        Assert.Equal(1, PendingRows("RDS-QUEUE-01"));
+
+        await audit.SyncPendingAsync();
+        Assert.Equal(1, PendingRows("RDS-QUEUE-01"));
+    }
+}
+
+public class SettingsServiceTests
+{
+    private static readonly string SettingsFile = Path.Combine(ClientDataDirectory.AppFolder, "client-settings.json");
+
+    [Fact]
+    public void SettingsAreSavedAndLoadedAgain()
+    {
+        SettingsService.Save(new AppSettings
+        {
+            IsDarkMode = true, LastCollectorUrl = "http://localhost:5743", WelcomeDialogShown = true,
+            UpdateDismissedVersion = "2026.05.01-SE", SecureRdpTipDismissed = true,
+        });
+
+        var loaded = SettingsService.Load();
+
+        Assert.True(loaded.IsDarkMode);
+        Assert.Equal("http://localhost:5743", loaded.LastCollectorUrl);
+        Assert.True(loaded.WelcomeDialogShown);
+        Assert.Equal("2026.05.01-SE", loaded.UpdateDismissedVersion);
+        Assert.True(loaded.SecureRdpTipDismissed);
+    }
+
+    [Fact]
+    public void MissingOrUnreadableFileGivesTheDefaults()
+    {
+        File.Delete(SettingsFile);
+        Assert.Null(SettingsService.Load().LastCollectorUrl);
+
+        Directory.CreateDirectory(ClientDataDirectory.AppFolder);
+        File.WriteAllText(SettingsFile, "{ \"IsDarkMode\": tru");
+        var loaded = SettingsService.Load();
+
+        Assert.False(loaded.IsDarkMode);
+        Assert.False(loaded.WelcomeDialogShown);
+    }
+}
+
+public class LocalCommandServiceTests
+{
+    [Fact]
+    public async Task CommandThatCannotStartGivesAFailedResultWithItsMessage()
+    {
+        var result = await LocalCommandService.LogoffUserAsync("RDS01", "alice", 3);
+
+        Assert.False(result.Success);
+        Assert.Contains("logoff", result.ErrorMessage);
+    }
+}
