@@ -67,14 +67,23 @@ public class SettingsServiceTests
     }
 }
 
-public class LocalCommandServiceTests
+public class AdminCommandTests
 {
     [Fact]
-    public async Task CommandThatCannotStartGivesAFailedResultWithItsMessage()
+    public async Task LocalCommandThatCannotStartGivesAFailedResultWithItsMessage()
     {
         var result = await LocalCommandService.LogoffUserAsync("RDS01", "alice", 3);
 
         Assert.False(result.Success);
         Assert.Contains("logoff", result.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task CollectorCommandWithoutAConnectionGivesAFailedResult()
+    {
+        var result = await new DataCollectorClient().DisconnectSessionAsync("RDS01", 2);
+
+        Assert.False(result.Success);
+        Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
     }
 }
