@@ -56,7 +56,7 @@ public partial class BrowseGroupDialog : Window
         {
             SizeLimit = 500,
         };
-        searcher.PropertiesToLoad.AddRange(new[] { "cn", "distinguishedName", "sAMAccountName", "objectClass" });
+        searcher.PropertiesToLoad.AddRange(new[] { "cn", "distinguishedName", "sAMAccountName" });
         using var results = searcher.FindAll();
         return results.Cast<SearchResult>().Select(map).ToList();
     }
