@@ -86,4 +86,13 @@ public class AdminCommandTests
         Assert.False(result.Success);
         Assert.False(string.IsNullOrEmpty(result.ErrorMessage));
     }
+
+    [Fact]
+    public async Task UnparseableAddressFailsTheConnectWithItsError()
+    {
+        var client = new DataCollectorClient();
+
+        Assert.False(await client.ConnectAsync("http:"));
+        Assert.Contains("Invalid URI", client.LastError);
+    }
 }

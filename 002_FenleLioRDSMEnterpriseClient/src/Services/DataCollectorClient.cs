@@ -44,6 +44,9 @@ public class DataCollectorClient : IAsyncDisposable
     {
         _baseUrl = collectorUrl.TrimEnd('/');
         var hubUrl = _baseUrl + "/hubs/rdsm";
+        // An address Uri cannot parse fails here, before the handler and hub below would throw.
+        try { _ = new Uri(_baseUrl + "/"); }
+        catch (UriFormatException ex) { LastError = ex.Message; return false; }
 
         // Each call replaces _http and _hub without disposing the previous instances;
         // DisconnectAsync only releases the current pair.
