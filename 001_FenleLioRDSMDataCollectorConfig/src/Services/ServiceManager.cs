@@ -98,15 +98,20 @@ public static class ServiceManager
     /// </summary>
     public static string? UpgradeServiceExe()
     {
+        bool wasRunning = IsRunning();
         try
         {
-            bool wasRunning = IsRunning();
             if (wasRunning) Stop();
             ExtractServiceExe();
             if (wasRunning) Start();
             return null;
         }
-        catch (Exception ex) { return ex.Message; }
+        catch (Exception ex)
+        {
+            // The service runs again even when its exe was not replaced; the first error is returned.
+            if (wasRunning) try { Start(); } catch { }
+            return ex.Message;
+        }
     }
 
     private static void RunSc(params string[] args)
