@@ -99,19 +99,17 @@ public static class ServiceManager
     public static string? UpgradeServiceExe()
     {
         bool wasRunning = IsRunning();
+        string? error = null;
         try
         {
             if (wasRunning) Stop();
             ExtractServiceExe();
-            if (wasRunning) Start();
-            return null;
         }
-        catch (Exception ex)
-        {
-            // The service runs again even when its exe was not replaced; the first error is returned.
-            if (wasRunning) try { Start(); } catch { }
-            return ex.Message;
-        }
+        catch (Exception ex) { error = ex.Message; }
+        // The service runs again even when its exe was not replaced; the first error is returned.
+        try { if (wasRunning) Start(); }
+        catch (Exception ex) { error ??= ex.Message; }
+        return error;
     }
 
     private static void RunSc(params string[] args)
