@@ -28,6 +28,37 @@ public class ClientAuditServiceTests
         await audit.SyncPendingAsync();
         Assert.Equal(1, PendingRows("RDS-QUEUE-01"));
     }
+
+    /// <summary>Answers every request with 200 and keeps the bodies, as a collector that takes them.</summary>
+    private sealed class AcceptingCollector : HttpMessageHandler
+    {
+        public readonly List<string> Bodies = new();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Bodies.Add(await request.Content!.ReadAsStringAsync(ct));
+            return new HttpResponseMessage(System.Net.HttpStatusCode.OK);
+        }
+    }
+
+    [Fact]
+    public async Task QueuedEntryIsResentInUtcAndRemovedOnceTheCollectorTakesIt()
+    {
+        var client = new DataCollectorClient();
+        var audit = new ClientAuditService(client);
+        audit.Record(AuditAction.RestartComputer, "RDS-QUEUE-02", "", true);
+        Assert.Equal(1, PendingRows("RDS-QUEUE-02"));
+
+        // WinHttpHandler runs only on Windows, so the client is handed a plain HttpClient here.
+        var collector = new AcceptingCollector();
+        typeof(DataCollectorClient).GetField("_http", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(client, new HttpClient(collector) { BaseAddress = new Uri("http://127.0.0.1:5743/") });
+        await audit.SyncPendingAsync();
+
+        Assert.Equal(0, PendingRows("RDS-QUEUE-02"));
+        var sent = System.Text.Json.JsonDocument.Parse(collector.Bodies.Single(b => b.Contains("RDS-QUEUE-02")));
+        Assert.Equal(DateTimeKind.Utc, sent.RootElement.GetProperty("timestamp").GetDateTime().Kind);
+    }
 }
 
 public class SettingsServiceTests

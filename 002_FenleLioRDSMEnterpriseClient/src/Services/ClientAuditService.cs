@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
@@ -128,9 +129,9 @@ public class ClientAuditService
             VALUES ($ts, $a, $t, $d, $s, $e);
             SELECT last_insert_rowid();
         """;
-        // Stored without a zone marker or fractional seconds; ReadPending parses it back with Kind
-        // Unspecified and whole-second precision, e.g. 14:03:07.842 UTC returns as 14:03:07.
-        cmd.Parameters.AddWithValue("$ts", timestamp.ToString("yyyy-MM-dd HH:mm:ss"));
+        // Stored in UTC without a zone marker or fractional seconds; ReadPending parses it back as
+        // UTC with whole-second precision, e.g. 14:03:07.842 UTC returns as 14:03:07 UTC.
+        cmd.Parameters.AddWithValue("$ts", timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
         cmd.Parameters.AddWithValue("$a",  action.ToString());
         cmd.Parameters.AddWithValue("$t",  target);
         cmd.Parameters.AddWithValue("$d",  details);
@@ -177,7 +178,8 @@ public class ClientAuditService
                 r.GetInt64(0),
                 new ClientAuditRequest
                 {
-                    Timestamp    = DateTime.Parse(r.GetString(1)),
+                    Timestamp    = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture,
+                                       DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
                     Action       = ea,
                     Target       = r.GetString(3),
                     Details      = r.GetString(4),

@@ -48,8 +48,9 @@ public class DataCollectorClient : IAsyncDisposable
         try { _ = new Uri(_baseUrl + "/"); }
         catch (UriFormatException ex) { LastError = ex.Message; return false; }
 
-        // Each call replaces _http and _hub without disposing the previous instances;
-        // DisconnectAsync only releases the current pair.
+        // A repeated call, such as a retry after a failed connect, first stops and releases the
+        // previous hub and HTTP client.
+        await DisconnectAsync();
         _http = new HttpClient(CreateHandler(_baseUrl))
         {
             BaseAddress = new Uri(_baseUrl + "/"),

@@ -468,6 +468,9 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             ? _allComputerNames
             : _allComputerNames.Where(n => n.Contains(search, StringComparison.OrdinalIgnoreCase)).ToList();
         ComputerNames.Clear();
+        // "All Computers" is always the first entry and survives any filter. LoadDataAsync maps it
+        // to null, the all-computer scope.
+        ComputerNames.Add("All Computers");
         foreach (var n in filtered) ComputerNames.Add(n);
 
         if (!string.IsNullOrEmpty(intended))
@@ -481,7 +484,7 @@ public class AnalyticsViewModel : INotifyPropertyChanged
                 return;
             }
         }
-        // Falls back to the first visible name. This is null when the filter matches nothing.
+        // Falls back to "All Computers" when the earlier selection is not in the filtered list.
         SelectedComputer = ComputerNames.FirstOrDefault();
     }
 
@@ -540,7 +543,7 @@ public class AnalyticsViewModel : INotifyPropertyChanged
         RefreshCommand = new RelayCommand(async () => await LoadDataAsync());
         SyncComputerList();
         // Any change to the shared computer list refilters the names and may move the selection to
-        // the first visible name.
+        // "All Computers".
         _computers.CollectionChanged += (_, _) => SyncComputerList();
         // Builds the initial axes. The default range is 7 days, so the first date axes label by
         // MM/dd.

@@ -76,7 +76,7 @@ public class MainViewModel : INotifyPropertyChanged
     public string? GroupFilter
     {
         get => _groupFilter;
-        set { _groupFilter = value; OnPropertyChanged(); ApplyFilters(); }
+        set { _groupFilter = value; OnPropertyChanged(); ApplyFilters(); NotifyTotals(); }
     }
 
     public int TotalSessions => Sessions.Count;
@@ -207,9 +207,9 @@ public class MainViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Snapshot handling is detached before _client is replaced, so the old client's snapshots stop
-    /// merging into the emptied collections. NotifyTotals runs after clearing so the counters drop
-    /// to zero before new data arrives.
+    /// All event handling is detached before _client is replaced, so the old client's snapshots,
+    /// status, info and connection changes stop reaching the emptied state. NotifyTotals runs after
+    /// clearing so the counters drop to zero before new data arrives.
     /// </summary>
     public void SwitchClient(DataCollectorClient newClient, ClientAuditService newAudit)
     {
@@ -234,29 +234,40 @@ public class MainViewModel : INotifyPropertyChanged
     private void WireClientEvents()
     {
         _client.SnapshotReceived += OnSnapshot;
-        // ConnectedAdmins is cleared and refilled from each status message, so it always mirrors
-        // the latest status.
-        _client.StatusReceived += s => Application.Current?.Dispatcher.InvokeAsync(() =>
-            {
-                CollectorStatus = s;
-                ConnectedAdmins.Clear();
-                foreach (var a in s.ConnectedAdmins) ConnectedAdmins.Add(a);
-                OnPropertyChanged(nameof(ShowOnlineAdmins));
-            });
-        _client.InfoReceived += info => Application.Current?.Dispatcher.InvokeAsync(() =>
-            {
-                CollectorInfo = info;
-                UpdateGroups(info.Groups);
-            });
-        // Connection state changes are marshalled to the UI thread like the data events.
-        _client.Disconnected += _ => Application.Current?.Dispatcher.InvokeAsync(() => IsConnected = false);
-        _client.Reconnected += () => Application.Current?.Dispatcher.InvokeAsync(() => IsConnected = true);
+        _client.StatusReceived += OnStatus;
+        _client.InfoReceived += OnInfo;
+        _client.Disconnected += OnDisconnected;
+        _client.Reconnected += OnReconnected;
     }
 
     private void UnwireClientEvents()
     {
         _client.SnapshotReceived -= OnSnapshot;
+        _client.StatusReceived -= OnStatus;
+        _client.InfoReceived -= OnInfo;
+        _client.Disconnected -= OnDisconnected;
+        _client.Reconnected -= OnReconnected;
     }
+
+    // ConnectedAdmins is cleared and refilled from each status message, so it always mirrors
+    // the latest status.
+    private void OnStatus(CollectorStatus s) => Application.Current?.Dispatcher.InvokeAsync(() =>
+        {
+            CollectorStatus = s;
+            ConnectedAdmins.Clear();
+            foreach (var a in s.ConnectedAdmins) ConnectedAdmins.Add(a);
+            OnPropertyChanged(nameof(ShowOnlineAdmins));
+        });
+
+    private void OnInfo(CollectorInfo info) => Application.Current?.Dispatcher.InvokeAsync(() =>
+        {
+            CollectorInfo = info;
+            UpdateGroups(info.Groups);
+        });
+
+    // Connection state changes are marshalled to the UI thread like the data events.
+    private void OnDisconnected(Exception? _) => Application.Current?.Dispatcher.InvokeAsync(() => IsConnected = false);
+    private void OnReconnected() => Application.Current?.Dispatcher.InvokeAsync(() => IsConnected = true);
 
     /// <summary>
     /// Snapshots arrive off the UI thread, so merging is marshalled to the dispatcher because the

@@ -170,8 +170,13 @@ public partial class AnalyticsPage : UserControl
             .OrderBy(d => d)
             .ToList();
 
+        DateTime? lastRow = null;
         foreach (var dt in allDates)
         {
+            // A time within one second of the previous row shares that row, so near-equal times
+            // of different series are not written twice.
+            if (lastRow is { } last && (dt - last).TotalSeconds < 1) continue;
+            lastRow = dt;
             // The page breaks once fewer than 40 points are left at the bottom. Continuation pages
             // start at the top and do not repeat the titles or column headers.
             if (y > page.Height - 40)

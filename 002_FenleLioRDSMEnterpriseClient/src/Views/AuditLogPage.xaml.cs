@@ -94,7 +94,10 @@ public partial class AuditLogPage : UserControl
             // A new item source clears the selection, so the detail pane is hidden to match.
             DetailPane.Visibility = Visibility.Collapsed;
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Could not load the audit log: " + ex.Message, "Audit Log", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void BtnExportPdf_Click(object sender, RoutedEventArgs e)

@@ -116,10 +116,11 @@ public partial class ComputersPage : UserControl
         var sb = new StringBuilder();
         sb.AppendLine("Computer,Status,CPU%,MemoryGB,Sessions,OS,Uptime");
         // Rows come from the filtered, sorted view as shown. Memory is written as used over total,
-        // e.g. "12.5/32.0".
+        // e.g. "12.5/32.0", with a decimal point in every culture.
         foreach (ComputerInfo c in Grid.Items)
-            sb.AppendLine($"{c.Name},{c.Status},{c.CpuPercent:F0},{c.MemoryUsedGB:F1}/{c.MemoryTotalGB:F1},{c.SessionCount},{c.OsVersion},{c.UptimeDisplay}");
-        File.WriteAllText(dlg.FileName, sb.ToString());
+            sb.AppendLine(FormattableString.Invariant($"{c.Name},{c.Status},{c.CpuPercent:F0},{c.MemoryUsedGB:F1}/{c.MemoryTotalGB:F1},{c.SessionCount},{c.OsVersion},{c.UptimeDisplay}"));
+        try { File.WriteAllText(dlg.FileName, sb.ToString()); }
+        catch (Exception ex) { MessageBox.Show("CSV export failed: " + ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         MessageBox.Show($"Exported {Grid.Items.Count} computers.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

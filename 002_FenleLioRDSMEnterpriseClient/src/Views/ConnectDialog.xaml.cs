@@ -34,7 +34,7 @@ public partial class ConnectDialog : Window
 
     private void TxtUrl_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) BtnConnect_Click(sender, new RoutedEventArgs());
+        if (e.Key == Key.Enter && BtnConnect.IsEnabled) BtnConnect_Click(sender, new RoutedEventArgs());
     }
 
     private async void BtnConnect_Click(object sender, RoutedEventArgs e)
@@ -56,6 +56,8 @@ public partial class ConnectDialog : Window
         if (ok)
         {
             await _client.DisconnectAsync();          // test connection only
+            // Exit may have closed the dialog during the attempt, and its result then stands.
+            if (!IsVisible) return;
             // The URL is remembered only after a successful connection.
             App.Settings.LastCollectorUrl = url;
             CollectorUrl    = url;
@@ -92,7 +94,7 @@ public partial class ConnectDialog : Window
         if (!Uri.TryCreate(s, UriKind.Absolute, out var uri)) return s.TrimEnd('/');
         // Default scheme port means no port was typed — use 5743
         if (uri.IsDefaultPort)
-            s = $"{uri.Scheme}://{uri.Host}:5743";
+            s = $"{uri.Scheme}://{uri.Host}:5743{uri.AbsolutePath}";
         return s.TrimEnd('/');
     }
 

@@ -2,6 +2,7 @@ using FenleLio.RDSM.EnterpriseClient.ViewModels;
 using FenleLio.RDSM.Shared.Models;
 using FenleLio.RDSM.Shared.Contracts;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -75,10 +76,11 @@ public partial class UsersPage : UserControl
             CboComputer.Items.Add(new ComboBoxItem { Content = name });
 
         // The previous choice is matched by its text. If that computer no longer has sessions, the
-        // selection falls back to "All Computers" at index 0.
+        // selection falls back to "All Computers" at index 0, and the view is refiltered for it.
         var match = CboComputer.Items.Cast<ComboBoxItem>().FirstOrDefault(i => i.Content?.ToString() == selected);
         CboComputer.SelectedItem = match ?? CboComputer.Items[0];
         CboComputer.SelectionChanged += CboFilter_Changed;
+        if (match == null) _sessionsView?.Refresh();
     }
 
     private bool FilterSession(object obj)
@@ -209,10 +211,12 @@ public partial class UsersPage : UserControl
         try
         {
             var procs = await VM.GetSessionProcessesAsync(session.ComputerName, session.SessionId);
-            ProcessGrid.ItemsSource = procs;
+            // A list that arrives after another session was opened is dropped.
+            if (_currentProcessSession == session) ProcessGrid.ItemsSource = procs;
         }
         catch (Exception ex)
         {
+            if (_currentProcessSession != session) return;
             ProcessGrid.ItemsSource = null;
             TxtProcessTitle.Text = "Processes — error: " + ex.Message;
         }
@@ -221,6 +225,9 @@ public partial class UsersPage : UserControl
     private async void BtnTerminateProcess_Click(object sender, RoutedEventArgs e)
     {
         if (VM == null || _currentProcessSession == null) return;
+        // Kept for the whole run, so opening another session's list meanwhile does not move the
+        // remaining kills to that computer.
+        var session = _currentProcessSession;
         var procs = ProcessGrid.SelectedItems.Cast<ProcessInfo>().ToList();
         if (procs.Count == 0)
         {
@@ -228,7 +235,7 @@ public partial class UsersPage : UserControl
                 "Terminate", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        if (MessageBox.Show($"Terminate {procs.Count} process(es) on {_currentProcessSession.ComputerName}?",
+        if (MessageBox.Show($"Terminate {procs.Count} process(es) on {session.ComputerName}?",
             "Confirm Terminate", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         var errors = new List<string>();
@@ -236,18 +243,19 @@ public partial class UsersPage : UserControl
         // reported together.
         foreach (var proc in procs)
         {
-            var result = await VM.KillProcessAsync(_currentProcessSession.ComputerName, proc.Pid);
+            var result = await VM.KillProcessAsync(session.ComputerName, proc.Pid);
             if (!result.Success) errors.Add($"{proc.Name} (PID {proc.Pid}): {result.ErrorMessage}");
         }
         if (errors.Count > 0)
             MessageBox.Show("Some processes could not be terminated:\n" + string.Join("\n", errors),
                 "Terminate", MessageBoxButton.OK, MessageBoxImage.Warning);
 
-        // A failed reload is ignored and the grid keeps the list it had before.
+        // A failed reload is ignored and the grid keeps the list it had before, as it does when
+        // another session's list is shown by then.
         try
         {
-            var procs2 = await VM.GetSessionProcessesAsync(_currentProcessSession.ComputerName, _currentProcessSession.SessionId);
-            ProcessGrid.ItemsSource = procs2;
+            var procs2 = await VM.GetSessionProcessesAsync(session.ComputerName, session.SessionId);
+            if (_currentProcessSession == session) ProcessGrid.ItemsSource = procs2;
         }
         catch { /* best-effort refresh */ }
     }
@@ -292,10 +300,15 @@ public partial class UsersPage : UserControl
         sb.AppendLine("Username,Computer,State,Session,Idle,Logon,CPU%,MemMB,Client,IP");
         // Grid.Items is the filtered view, so the export holds only the visible rows, in display
         // order.
+        // Each field is quoted, with its quotes doubled, and numbers use the invariant culture, so a
+        // comma in a value or a decimal comma stays within its column.
         foreach (UserSession s in Grid.Items)
-            sb.AppendLine($"{s.Username},{s.ComputerName},{s.State},{s.SessionName},{s.IdleTime},{s.LogonTime},{s.CpuPercent:F1},{s.MemoryMB:F0},{s.ClientName},{s.ClientAddress}");
+            sb.AppendLine(string.Join(",", new[] { s.Username, s.ComputerName, s.State.ToString(), s.SessionName, s.IdleTime, s.LogonTime,
+                s.CpuPercent.ToString("F1", CultureInfo.InvariantCulture), s.MemoryMB.ToString("F0", CultureInfo.InvariantCulture), s.ClientName, s.ClientAddress }
+                .Select(v => "\"" + (v ?? "").Replace("\"", "\"\"") + "\"")));
 
-        System.IO.File.WriteAllText(dlg.FileName, sb.ToString());
+        try { System.IO.File.WriteAllText(dlg.FileName, sb.ToString()); }
+        catch (Exception ex) { MessageBox.Show("CSV export failed: " + ex.Message, "Export", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         // The count reflects the filtered rows, not all sessions.
         MessageBox.Show($"Exported {Grid.Items.Count} sessions.", "Export", MessageBoxButton.OK, MessageBoxImage.Information);
     }
