@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         UpdateBrowserUrl();
         LoadCertThumbprint();
 
-        TxtVersion.Text                        = "v2026.04.04-SE";
+        TxtVersion.Text                        = $"v{App.Version}";
         TxtSvcExePath.Text = $"Service executable: {ServiceManager.ServiceExePath}";
 
         _statusTimer = new System.Windows.Threading.DispatcherTimer
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         // nothing.
         try
         {
-            var info = await UpdateCheckService.CheckForUpdateAsync("2026.04.04-SE", _settings.UpdateDismissedVersion);
+            var info = await UpdateCheckService.CheckForUpdateAsync(App.Version, _settings.UpdateDismissedVersion);
             // The check time is saved before the null check, so every completed check is recorded
             // whether or not an update was found. A failed check saves nothing.
             _settings.UpdateLastCheck = DateTime.UtcNow;
@@ -225,16 +225,13 @@ public partial class MainWindow : Window
             }
 
             // ── Data Collector software version ──────────────────────────────
-            var installed_ver = ServiceManager.GetInstalledVersion();
-            // This literal must match the status-bar version and the version passed to the update
-            // check, because each keeps its own copy.
-            var embedded_ver  = "2026.04.04-SE";
-            TxtDcInstalledVersion.Text = installed_ver;
-            TxtDcEmbeddedVersion.Text  = embedded_ver;
+            var installedVersion = ServiceManager.GetInstalledVersion();
+            TxtDcInstalledVersion.Text = installedVersion;
+            TxtDcEmbeddedVersion.Text  = App.Version;
             // This is a plain string inequality, not an ordering, so an installed build newer than
             // the embedded one also shows "Upgrade available". "(not installed)" is the text
             // GetInstalledVersion is compared against when the service is missing.
-            bool upgradeAvail = installed_ver != "(not installed)" && installed_ver != embedded_ver;
+            bool upgradeAvail = installedVersion != "(not installed)" && installedVersion != App.Version;
             TxtDcUpgradeStatus.Text    = upgradeAvail ? "⚠ Upgrade available" : "✓ Up to date";
             TxtDcUpgradeStatus.Foreground = upgradeAvail
                 ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xC0, 0x50, 0x00))
