@@ -171,16 +171,16 @@ public class ClientAuditService
         using var r = cmd.ExecuteReader();
         while (r.Read())
         {
-            // An action name that no longer parses leaves ea at the enum's default value rather
-            // than skipping the row.
-            Enum.TryParse<AuditAction>(r.GetString(2), out var ea);
+            // An action name that no longer parses leaves action at the enum's default value
+            // rather than skipping the row.
+            Enum.TryParse<AuditAction>(r.GetString(2), out var action);
             result.Add((
                 r.GetInt64(0),
                 new ClientAuditRequest
                 {
                     Timestamp    = DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture,
                                        DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
-                    Action       = ea,
+                    Action       = action,
                     Target       = r.GetString(3),
                     Details      = r.GetString(4),
                     Success      = r.GetInt32(5) == 1,
