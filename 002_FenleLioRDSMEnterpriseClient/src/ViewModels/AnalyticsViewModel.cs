@@ -628,12 +628,12 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             var trendsTask = _client.GetSessionTrendsAsync(days);
             var peakTask = _client.GetPeakHoursAsync(days);
             var topTask = _client.GetTopComputersAsync(days);
-            var allCpuTask = _client.GetAllComputerMetricsAsync(hours);
+            var allMetricsTask = _client.GetAllComputerMetricsAsync(hours);
             var bwTask = _client.GetBandwidthTrendsAsync(days, user, computer);
             var topUsersTask = _client.GetTopUsersAsync(days);
             var userNamesTask = _client.GetUserNamesAsync(days);
 
-            await Task.WhenAll(trendsTask, peakTask, topTask, allCpuTask, bwTask, topUsersTask, userNamesTask);
+            await Task.WhenAll(trendsTask, peakTask, topTask, allMetricsTask, bwTask, topUsersTask, userNamesTask);
 
             // The user list is reloaded for the chosen range on every load. Refiltering may reset
             // the selection to "All Users" if the user no longer appears.
@@ -651,8 +651,9 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             else
             {
                 TrendsTitle = $"Session Trends — {computer}";
-                // This await, the one at 607 and the one at 686 run after some charts were already
-                // replaced. A failure here leaves the view partly updated.
+                // This await, the CPU metrics await below and the per-computer await at the end run
+                // after some charts were already replaced. A failure here leaves the view partly
+                // updated.
                 var counts = await _client.GetSessionMetricsAsync(computer, hours);
                 TrendsSeries = BuildSessionCountSeries(counts);
                 TrendsXAxes = [DateAxis(fmt)];
@@ -663,7 +664,7 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             if (computer == null)
             {
                 CpuTrendsTitle = "CPU Trends — All Computers";
-                CpuTrendsSeries = BuildAllComputerSeries(allCpuTask.Result, p => p.CpuPercent);
+                CpuTrendsSeries = BuildAllComputerSeries(allMetricsTask.Result, p => p.CpuPercent);
                 CpuTrendsXAxes = [DateAxis(fmt)];
                 CpuTrendsYAxes = [ValueAxis("CPU %", 0, 100)];
             }
@@ -692,20 +693,20 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             if (computer == null)
             {
                 MemTrendsTitle = "Memory Trends — All Computers";
-                MemTrendsSeries = BuildAllComputerSeries(allCpuTask.Result, p => p.MemoryPercent);
+                MemTrendsSeries = BuildAllComputerSeries(allMetricsTask.Result, p => p.MemoryPercent);
             }
             else
             {
                 MemTrendsTitle = $"Memory Trends — {computer}";
                 // Memory for one computer comes from the all-computer results already fetched,
-                // filtered by exact, case-sensitive name. CPU is fetched separately at 607.
-                var cpuPoints = allCpuTask.Result.Where(p => p.ComputerName == computer).ToList();
+                // filtered by exact, case-sensitive name. CPU is fetched separately above.
+                var memPoints = allMetricsTask.Result.Where(p => p.ComputerName == computer).ToList();
                 MemTrendsSeries = new ISeries[]
                 {
                     new LineSeries<DateTimePoint>
                     {
                         Name = computer,
-                        Values = cpuPoints.Select(p => new DateTimePoint(p.Timestamp.ToLocalTime(), p.MemoryPercent)).ToArray(),
+                        Values = memPoints.Select(p => new DateTimePoint(p.Timestamp.ToLocalTime(), p.MemoryPercent)).ToArray(),
                         GeometrySize = 0,
                         Fill = new SolidColorPaint(Palette[1].WithAlpha(40)),
                         Stroke = new SolidColorPaint(Palette[1]) { StrokeThickness = 2 }
@@ -735,12 +736,12 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             BandwidthTitle = string.Join(" — ", new[] { "RDP Bandwidth", computer, user }.Where(s => !string.IsNullOrEmpty(s)));
 
             // Top Computers
-            var (tcSeries, tcX) = BuildTopComputersSeries(topTask.Result);
+            var (tcSeries, tcY) = BuildTopComputersSeries(topTask.Result);
             TopComputersSeries = tcSeries;
             TopComputersXAxes = [ValueAxis("Avg Concurrent Sessions", 0)];
             // The builder's label axis goes on Y because row series draw horizontal bars, so the
             // names run down the vertical axis.
-            TopComputersYAxes = [tcX];
+            TopComputersYAxes = [tcY];
 
             // Top Users by Resource
             TopUsersTitle = "Top Users by Resource — " + SelectedTimeRange;
@@ -930,7 +931,7 @@ public class AnalyticsViewModel : INotifyPropertyChanged
         return ([sent, recv], unit);
     }
 
-    private (ISeries[] series, Axis xAxis) BuildTopComputersSeries(IList<TopComputerPoint> points)
+    private (ISeries[] series, Axis yAxis) BuildTopComputersSeries(IList<TopComputerPoint> points)
     {
         // Label i names bar i; both keep the server's order.
         var labels = points.Select(p => p.Computer).ToArray();
@@ -941,8 +942,8 @@ public class AnalyticsViewModel : INotifyPropertyChanged
             MaxBarWidth = 20,
             Fill = new SolidColorPaint(Palette[0])
         };
-        var xA = new Axis { Labels = labels, LabelsPaint = AxisPaint, NamePaint = AxisPaint };
-        return ([bar], xA);
+        var yAxis = new Axis { Labels = labels, LabelsPaint = AxisPaint, NamePaint = AxisPaint };
+        return ([bar], yAxis);
     }
 
     private (ISeries[] cpuSeries, Axis cpuY, ISeries[] memSeries, Axis memY) BuildTopUsersSeries(IList<TopUserPoint> points)
