@@ -158,7 +158,7 @@ public partial class ComputersPage : UserControl
             {
                 // Once a row would fall within 40 points of the bottom, a fresh landscape page
                 // starts at y = 30. Headers are drawn only on the first page.
-                if ((PdfSharp.Drawing.XUnit)y > page.Height - 40) { page = doc.AddPage(); page.Orientation = PdfSharp.PageOrientation.Landscape; gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page); y = 30; }
+                if (y > page.Height - 40) { page = doc.AddPage(); page.Orientation = PdfSharp.PageOrientation.Landscape; gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(page); y = 30; }
                 lx = 30;
                 string[] vals = { comp.Status.ToString(), comp.Name, $"{comp.CpuPercent:F0}%", $"{comp.MemoryPercent:F0}%", comp.SessionCount.ToString(), comp.OsVersion, comp.UptimeDisplay };
                 // A null value prints as empty text.
@@ -187,9 +187,9 @@ public partial class ComputersPage : UserControl
         string? result = null;
         var tb  = new TextBox { Margin = new Thickness(0,0,0,12), Padding = new Thickness(6,4,6,4), FontSize = 13 };
         var btnOk = new Button { Content = "Send", IsDefault = true, Width = 80, Margin = new Thickness(0,0,8,0) };
-        var btnCa = new Button { Content = "Cancel", IsCancel = true, Width = 80 };
+        var btnCancel = new Button { Content = "Cancel", IsCancel = true, Width = 80 };
         var sp    = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        sp.Children.Add(btnOk); sp.Children.Add(btnCa);
+        sp.Children.Add(btnOk); sp.Children.Add(btnCancel);
         var p = new System.Windows.Controls.Grid { Margin = new Thickness(16) };
         p.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         p.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -207,7 +207,7 @@ public partial class ComputersPage : UserControl
         };
         // The text is read before DialogResult is set, since setting it closes the window.
         btnOk.Click += (_, _) => { result = tb.Text; win.DialogResult = true; };
-        btnCa.Click += (_, _) => win.DialogResult = false;
+        btnCancel.Click += (_, _) => win.DialogResult = false;
         // Focus is set after rendering so the user can type at once. Enter sends and Esc cancels
         // through IsDefault and IsCancel.
         win.ContentRendered += (_, _) => tb.Focus();
